@@ -880,14 +880,14 @@ class Program
     {
         string filePath = Path.Combine(_outputPath, baseName + ".odt");
         try { CreateOdfFile(mail, filePath, "application/vnd.oasis.opendocument.text"); }
-        catch (Exception ex) { WriteJson(new { status = "error", message = "ODT generation failed: " + ex.Message }); ConvertToHtml(mail, baseName); }
+        catch (Exception ex) { WriteJson(new ConverterResponse { status = "error", message = "ODT generation failed: " + ex.Message }); ConvertToHtml(mail, baseName); }
     }
 
     static void ConvertToOtt(MailMessage mail, string baseName)
     {
         string filePath = Path.Combine(_outputPath, baseName + ".ott");
         try { CreateOdfFile(mail, filePath, "application/vnd.oasis.opendocument.text-template"); }
-        catch (Exception ex) { WriteJson(new { status = "error", message = "OTT generation failed: " + ex.Message }); ConvertToHtml(mail, baseName); }
+        catch (Exception ex) { WriteJson(new ConverterResponse { status = "error", message = "OTT generation failed: " + ex.Message }); ConvertToHtml(mail, baseName); }
     }
 
     static void CreateOdfFile(MailMessage mail, string path, string mimeType)
@@ -998,7 +998,7 @@ class Program
         }
         catch (Exception ex)
         {
-            WriteJson(new { status = "error", message = "Managed PNG conversion failed: " + ex.Message });
+            WriteJson(new ConverterResponse { status = "error", message = "Managed PNG conversion failed: " + ex.Message });
             ConvertToHtml(mail, baseName);
         }
     }

@@ -50,7 +50,9 @@ namespace Aspose.Email.Mapi
         // An Outlook message (a compound file), converted from the MIME form by MsgKit.
         public void Save(string path)
         {
-            using var eml = new MemoryStream(Encoding.UTF8.GetBytes(Mail.ToMimeText()));
+            using var eml = new MemoryStream();
+            Mail.ToMime().WriteTo(eml);
+            eml.Position = 0;
             using var msg = File.Create(path);
             MsgKit.Converter.ConvertEmlToMsg(eml, msg);
         }

@@ -15,7 +15,7 @@ namespace SixLabors.ImageSharp.Drawing.Processing
 
     public static class DrawingExtensions
     {
-        const int Subsamples = 4; // per pixel, in each direction, for anti-aliased edges
+        const int Subsamples = 4; // scanlines per pixel row, for anti-aliased edges; across a row the coverage is exact
 
         public static IImageProcessingContext Fill(this IImageProcessingContext context, Color color)
         {

@@ -116,6 +116,8 @@ class Program
 
         _thunderbirdMode = (_format == "thunderbird");
         if (_thunderbirdMode) _combineIntoSingleFile = false;
+        // Only these formats have a combined form; the others write a file a mail or their container
+        if (!new[] { "pdf", "txt", "rtf", "svg", "html", "json", "odt", "ott", "doc" }.Contains(_format)) _combineIntoSingleFile = false;
 
         // Validation: Detect if path is a directory or file for special multi-file formats
         bool isDirectoryLike = Directory.Exists(_outputPath) || (!Path.HasExtension(_outputPath) && !string.IsNullOrEmpty(_outputPath));
@@ -420,14 +422,16 @@ class Program
             else if (new[] { "odt", "ott", "doc" }.Contains(_format))
             {
                 string mimeType = _format == "odt" ? "application/vnd.oasis.opendocument.text" : "application/vnd.oasis.opendocument.text-template";
-                if (_format == "doc") mimeType = "application/msword";
-                CreateCombinedOdfFile(_combinedMails, _outputPath, mimeType);
+                // Word opens an RTF document under a .doc name, not an OpenDocument one
+                if (_format == "doc") File.WriteAllText(_outputPath, MapiMessage.FromMailMessage(new MailMessage { Body = string.Join("\n\n--- END OF MESSAGE ---\n\n",
+                    _combinedMails.Select(m => $"{m.Subject}\nFrom: {m.From}\nDate: {m.Date}\n\n{m.Body}")) }).BodyRtf);
+                else CreateCombinedOdfFile(_combinedMails, _outputPath, mimeType);
             }
             else if (_combinedText != null)
             {
                 if (_format == "html") _combinedText.AppendLine("</body></html>");
                 if (_format == "json") _combinedText.AppendLine("]");
-                if (_format == "svg") _combinedText.AppendLine("</svg>");
+                if (_format == "svg") _combinedText.Replace("height=\"30000\"", $"height=\"{_convertedCount * 1200}\"").AppendLine("</svg>"); // each mail is 1200 high
                 
                 File.WriteAllText(_outputPath, _combinedText.ToString());
                 _combinedText = null;
@@ -873,7 +877,7 @@ class Program
     {
         string filePath = Path.Combine(_outputPath, baseName + ".doc");
         MapiMessage msg = MapiMessage.FromMailMessage(mail);
-        msg.Save(filePath);
+        File.WriteAllText(filePath, msg.BodyRtf); // Word opens an RTF document under a .doc name, not an Outlook message
     }
 
     static void ConvertToOdt(MailMessage mail, string baseName)

@@ -107,15 +107,13 @@ public class JobTests
         string[] formats = ["msg", "doc", "rtf", "ics", "vcf"];
         Run([.. formats.SelectMany(f => new[] { Init(f, Path.Combine(root, f)), Convert(Mail()) }), Done]);
 
-        foreach (var format in new[] { "msg", "doc" })
-        {
-            var bytes = File.ReadAllBytes(Path.Combine(root, format, $"{FirstName}.{format}"));
-            Assert.Equal(new byte[] { 0xD0, 0xCF, 0x11, 0xE0 }, bytes[..4]);
-            string text = Encoding.Unicode.GetString(bytes) + Encoding.Unicode.GetString(bytes, 1, bytes.Length - 1);
-            foreach (var part in new[] { "Quarterly report", "alice@example.com", "carol@example.com", "dave@example.com", "quarter went well" }) Assert.Contains(part, text);
-        }
-        Assert.Equal("{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0 Arial;}}\\f0\\fs20 Hello Bob,\\par\nFrom the numbers, the quarter went well.}",
-            Read(Path.Combine(root, "rtf"), FirstName + ".rtf"));
+        var bytes = File.ReadAllBytes(Path.Combine(root, "msg", FirstName + ".msg"));
+        Assert.Equal(new byte[] { 0xD0, 0xCF, 0x11, 0xE0 }, bytes[..4]);
+        string text = Encoding.Unicode.GetString(bytes) + Encoding.Unicode.GetString(bytes, 1, bytes.Length - 1);
+        foreach (var part in new[] { "Quarterly report", "alice@example.com", "carol@example.com", "dave@example.com", "quarter went well" }) Assert.Contains(part, text);
+        foreach (var format in new[] { "rtf", "doc" })
+            Assert.Equal("{\\rtf1\\ansi\\deff0{\\fonttbl{\\f0 Arial;}}\\f0\\fs20 Hello Bob,\\par\nFrom the numbers, the quarter went well.}",
+                Read(Path.Combine(root, format), $"{FirstName}.{format}"));
         string ics = Read(Path.Combine(root, "ics"), FirstName + ".ics");
         foreach (var part in new[] { "SUMMARY:Quarterly report", "DTSTART:20260302T101500Z", "DESCRIPTION:Hello Bob", "mailto:carol@example.com" }) Assert.Contains(part, ics);
         string vcf = Read(Path.Combine(root, "vcf"), FirstName + ".vcf");
@@ -215,22 +213,27 @@ public class JobTests
     public void Combined_OneFileHoldsEveryMail()
     {
         string root = NewFolder();
-        string[] formats = ["pdf", "txt", "rtf", "html", "json", "svg", "odt", "ott", "doc"];
+        string[] formats = ["pdf", "txt", "rtf", "html", "json", "svg", "odt", "ott", "doc", "eml", "mbox"];
         foreach (var format in formats) Run(Init(format, root, ",\"combineIntoSingleFile\":true"), Convert(Mail()), Convert(Mail("Second")), Done);
 
         string pdf = Encoding.Latin1.GetString(File.ReadAllBytes(Path.Combine(root, "Combined_Backup.pdf")));
         Assert.Equal(2, System.Text.RegularExpressions.Regex.Matches(pdf, @"/Type\s*/Page\b").Count);
-        foreach (var format in new[] { "txt", "rtf", "html", "svg" })
+        foreach (var format in new[] { "txt", "rtf", "html", "svg", "doc" })
             Assert.Equal(2, Read(root, "Combined_Backup." + format).Split("alice@example.com").Length - 1);
+        Assert.StartsWith("<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"800\" height=\"2400\">", Read(root, "Combined_Backup.svg"));
+        Assert.StartsWith("{\\rtf1", Read(root, "Combined_Backup.doc"));
+        // Formats with no combined form write a file a mail, or their container, as without the flag.
+        Assert.True(File.Exists(Path.Combine(root, "Second_20260302_101500_2.eml")));
+        Assert.Equal(2, File.ReadAllLines(Path.Combine(root, "Backup.mbox")).Count(l => l.StartsWith("From alice@example.com")));
         var json = JsonDocument.Parse(Read(root, "Combined_Backup.json")).RootElement;
         Assert.Equal(["Quarterly report", "Second"], json.EnumerateArray().Select(m => m.GetProperty("subject").GetString()));
-        foreach (var (format, mimeType) in new[] { ("odt", "text"), ("ott", "text-template"), ("doc", "text") })
+        foreach (var (format, mimeType) in new[] { ("odt", "text"), ("ott", "text-template") })
         {
             using var odf = ZipFile.OpenRead(Path.Combine(root, "Combined_Backup." + format));
             using var content = new StreamReader(odf.GetEntry("content.xml")!.Open());
             Assert.Equal(2, content.ReadToEnd().Split("--- END OF MESSAGE ---").Length - 1);
             using var type = new StreamReader(odf.GetEntry("mimetype")!.Open());
-            Assert.Equal(format == "doc" ? "application/msword" : "application/vnd.oasis.opendocument." + mimeType, type.ReadToEnd());
+            Assert.Equal("application/vnd.oasis.opendocument." + mimeType, type.ReadToEnd());
         }
     }
 

@@ -419,13 +419,16 @@ class Program
                 _combinedPdf.Dispose();
                 _combinedPdf = null;
             }
-            else if (new[] { "odt", "ott", "doc" }.Contains(_format))
+            else if (_format == "doc")
+            {
+                // Word opens an RTF document under a .doc name, not an OpenDocument one
+                File.WriteAllText(_outputPath, MapiMessage.FromMailMessage(new MailMessage { Body = string.Join("\n\n--- END OF MESSAGE ---\n\n",
+                    _combinedMails.Select(m => $"{m.Subject}\nFrom: {m.From}\nDate: {m.Date}\n\n{m.Body}")) }).BodyRtf);
+            }
+            else if (new[] { "odt", "ott" }.Contains(_format))
             {
                 string mimeType = _format == "odt" ? "application/vnd.oasis.opendocument.text" : "application/vnd.oasis.opendocument.text-template";
-                // Word opens an RTF document under a .doc name, not an OpenDocument one
-                if (_format == "doc") File.WriteAllText(_outputPath, MapiMessage.FromMailMessage(new MailMessage { Body = string.Join("\n\n--- END OF MESSAGE ---\n\n",
-                    _combinedMails.Select(m => $"{m.Subject}\nFrom: {m.From}\nDate: {m.Date}\n\n{m.Body}")) }).BodyRtf);
-                else CreateCombinedOdfFile(_combinedMails, _outputPath, mimeType);
+                CreateCombinedOdfFile(_combinedMails, _outputPath, mimeType);
             }
             else if (_combinedText != null)
             {

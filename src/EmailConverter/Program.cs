@@ -627,8 +627,7 @@ class Program
 
     static void ConvertToThunderbird(MailMessage mail, string folderName)
     {
-        var writer = GetMboxWriterForThunderbird(folderName);
-        writer?.WriteMessage(mail);
+        GetMboxWriterForThunderbird(folderName)?.WriteMessage(mail);
     }
 
     static MboxrdStorageWriter? GetMboxWriterForThunderbird(string folderName)
@@ -720,8 +719,7 @@ class Program
     static void ConvertToHtml(MailMessage mail, string baseName)
     {
         string filePath = Path.Combine(_outputPath, baseName + ".html");
-        var opt = SaveOptions.DefaultHtml;
-        mail.Save(filePath, opt);
+        mail.Save(filePath, SaveOptions.DefaultHtml);
     }
 
     static void ConvertToTxt(MailMessage mail, string baseName)
@@ -1084,8 +1082,8 @@ class Program
                 mail.Subject ?? "No Subject", 
                 mail.Date, 
                 mail.Date.AddHours(1), 
-                (mail.From?.ToString() ?? "Unknown"),
-                (mail.To?.ToString() ?? "Unknown")
+                mail.From?.ToString() ?? "Unknown",
+                mail.To?.ToString() ?? "Unknown"
             );
             appt.Description = mail.Body;
             appt.Save(filePath, AppointmentSaveFormat.Ics);

@@ -991,12 +991,12 @@ class Program
                 y += 30;
 
                 // Content with wrapping
-                var richBodyFont = new SixLabors.ImageSharp.Drawing.Processing.RichTextOptions(bodyFont)
+                var bodyTextOptions = new SixLabors.ImageSharp.Drawing.Processing.RichTextOptions(bodyFont)
                 {
                     WrappingLength = width - 60,
                     Origin = new SixLabors.ImageSharp.PointF(30, y)
                 };
-                ctx.DrawText(richBodyFont, body, SixLabors.ImageSharp.Color.Black);
+                ctx.DrawText(bodyTextOptions, body, SixLabors.ImageSharp.Color.Black);
             });
             
             image.SaveAsPng(filePath);
